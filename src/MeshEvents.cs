@@ -1,0 +1,150 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using ExitGames.Client.Photon;
+using Photon.Pun;
+using Photon.Realtime;
+using UnityEngine;
+using UnityEngine.XR.ARFoundation;
+
+/// <summary>
+/// Collects AR meshes on the phone, sends them one by one to the other clients through Photon event
+/// code 10 when requested, and rebuilds received meshes.
+/// </summary>
+public class MeshEvents : MonoBehaviourPun
+{
+    public ARMeshManager MeshManager;
+    public string DefaultSavePath = "";
+
+    private List<Mesh> allMeshes = new List<Mesh>();
+
+    private void Start()
+    {
+    }
+
+    void Update()
+    {
+    }
+    void OnEnable()
+    {
+        PhotonNetwork.NetworkingClient.EventReceived += OnEvent;
+        MeshManager.meshesChanged += OnMeshesChanged;
+    }
+
+    void OnDisable()
+    {
+        PhotonNetwork.NetworkingClient.EventReceived -= OnEvent;
+        MeshManager.meshesChanged -= OnMeshesChanged;
+    }
+
+    public void RequestMeshes()
+    {
+        photonView.RPC("RpcRequestMeshes", RpcTarget.Others);
+    }
+
+    [PunRPC]
+    public void RpcRequestMeshes()
+    {
+        StartCoroutine(GetAndSendMeshes());
+    }
+
+    void OnEvent(EventData data)
+    {
+        // Event code 10 carries exactly one serialized mesh and must match the code used in
+        // SendMeshData.
+        if (data.Code != 10)
+            return;
+
+        var meshdata = (byte[])data.CustomData;
+        StartCoroutine(SpawnMesh(meshdata));
+    }
+
+    IEnumerator SpawnMesh(byte[] meshData)
+    {
+        yield return new WaitForEndOfFrame();
+        var obj = new GameObject("Mesh (iPhone)");
+        var renderer = obj.AddComponent<MeshRenderer>();
+
+        var filter = obj.AddComponent<MeshFilter>();
+        // Each message holds one mesh as written by GetAndSendMeshes, so any extra meshes are
+        // ignored and an empty list would throw at l[0].
+        var l = (List<Mesh>)SimpleMeshSerializer.Deserialize(meshData);
+
+        if (l.Count > 1) Debug.LogWarning("unexpected mesh count");
+
+        filter.mesh = l[0];
+    }
+
+    IEnumerator SaveMesh(Mesh mesh)
+    {
+        yield return new WaitForEndOfFrame();
+        MeshExporter.SaveMeshAsObj(DefaultSavePath + "/Mesh_" + Guid.NewGuid().ToString() + ".obj", mesh);
+    }
+
+    public void SendMeshData(byte[] data)
+    {
+        Debug.Log("mesh size: " + data.Length);
+        var options = new RaiseEventOptions { Receivers = ReceiverGroup.Others, CachingOption = EventCaching.DoNotCache };
+        PhotonNetwork.RaiseEvent(10, data, options, SendOptions.SendReliable);
+    }
+
+    /// <summary>
+    /// Set while sending so meshesChanged cannot modify allMeshes during the loop in
+    /// GetAndSendMeshes, and changes that arrive in that time are dropped.
+    /// </summary>
+    private bool blockList = false;
+    private void OnMeshesChanged(ARMeshesChangedEventArgs args)
+    {
+        if (blockList)
+            return;
+
+        foreach (var mesh in args.added)
+        {
+            allMeshes.Add(mesh.mesh);
+        }
+
+        foreach (var mesh in args.updated)
+        {
+            // Find the mesh we got this update for, then just switch that mesh
+            // the new edited one
+            var idx = allMeshes.FindIndex(m => m.GetInstanceID() == mesh.mesh.GetInstanceID());
+
+            if (idx != -1)
+            {
+                allMeshes[idx] = mesh.mesh;
+            }
+        }
+    }
+
+    private IEnumerator GetAndSendMeshes()
+    {
+        blockList = true;
+        Debug.Log("Total meshes: " + allMeshes.Count);
+
+        foreach (var mesh in allMeshes)
+        {
+            if (mesh == null)
+            {
+                Debug.LogWarning("Mesh is null?");
+                continue;
+            }
+
+            var listMesh = new List<Mesh>();
+            listMesh.Add(mesh);
+
+            var data = SimpleMeshSerializer.Serialize(listMesh);
+
+            // Each send gets its own array.
+            var newdata = new byte[data.Length];
+            Array.Copy(data, newdata, data.Length);
+            SendMeshData(newdata);
+            // A two-second gap between meshes spreads out the reliable sends, so N meshes take
+            // about 2N seconds.
+            yield return new WaitForSeconds(2f);
+        }
+
+        blockList = false;
+        yield return new WaitForSeconds(2f);
+        Debug.Log("Done, sent all meshes!");
+    }
+}
