@@ -72,6 +72,7 @@ public class DataPersistanceManager : MonoBehaviour
 
     private void OnApplicationQuit()
     {
+        SaveData();
     }
 
     private List<IDataPersistance> FindAllDataPersistanceObjects()

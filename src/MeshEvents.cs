@@ -73,6 +73,7 @@ public class MeshEvents : MonoBehaviourPun
         if (l.Count > 1) Debug.LogWarning("unexpected mesh count");
 
         filter.mesh = l[0];
+        StartCoroutine(SaveMesh(l[0]));
     }
 
     IEnumerator SaveMesh(Mesh mesh)

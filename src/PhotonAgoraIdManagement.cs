@@ -7,7 +7,7 @@ using UnityEngine;
 /// Loads the Photon app ID and Agora ID from PlayerPrefs, shows the settings or start panel, and
 /// connects Photon when the user accepts.
 /// </summary>
-public class PhotonAgoraIdManagement : MonoBehaviour
+public class PhotonAgoraIdManagement : MonoBehaviourPunCallbacks
 {
     public static PhotonAgoraIdManagement Instance { get; private set; }
 
@@ -143,5 +143,11 @@ public class PhotonAgoraIdManagement : MonoBehaviour
         PhotonNetwork.ConnectUsingSettings(PhotonSettings);
         // Set once the connection has been requested, not once it is established.
         IsInitialized = true;
+    }
+
+    public override void OnConnectedToMaster()
+    {
+        // PUN sends RPCs and events only inside a room.
+        PhotonNetwork.JoinRandomOrCreateRoom();
     }
 }
