@@ -10,7 +10,6 @@ using Photon.Pun;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.XR.ARFoundation;
 
@@ -27,6 +26,7 @@ public class RoleScene
     {
         var settings = Add<PhotonAgoraIdManagement>("Settings");
         settings.IsDesktop = desktop;
+        settings.AgoraId = "";
         Wire(settings, "_startPanel", StartPanel, "_settingsPanel", SettingsPanel, "_photonAppIdText", PhotonAppIdField, "_agoraIdText", AgoraIdField);
         AcceptButton.onClick.AddListener(settings.ButtonAcceptSettings);
         Wire(Add<DataPersistanceManager>("Data Persistance"), "fileName", "userdata.json");
@@ -36,16 +36,14 @@ public class RoleScene
         meshEvents.MeshManager = Add<ARMeshManager>("AR Mesh Manager");
         var cue = Add<PhotonCue>("Photon Cue");
         cue.gameObject.AddComponent<PhotonView>().ViewID = 1;
-
         if (desktop)
         {
             Add<AgoraHandler>("Agora").VideoSurface = Add<VideoSurface>("Video Surface");
             // The video area covers the 1280 x 720 screen.
-            var area = new GameObject("Video Area").AddComponent<RectTransform>();
-            area.position = new Vector3(640, 360, 0);
-            area.rect = new Rect(-640, -360, 1280, 720);
-            Cues = area.gameObject.AddComponent<PointCueManager>();
-            Cues.clickArea = area;
+            Cues = Add<PointCueManager>("Video Area");
+            Cues.clickArea = Cues.gameObject.AddComponent<RectTransform>();
+            Cues.clickArea.position = new Vector3(640, 360, 0);
+            Cues.clickArea.rect = new Rect(-640, -360, 1280, 720);
             Cues.HighlightPrefab = Inactive("Highlight");
             Cues.photonCue = cue;
             meshEvents.DefaultSavePath = Application.persistentDataPath;
@@ -55,18 +53,14 @@ public class RoleScene
         }
         var arCamera = Add<Camera>("AR Camera");
         BlackCamera = Add<Camera>("Black Camera");
-        foreach (var camera in new[] { arCamera, BlackCamera })
-        {
-            camera.transform.position = new Vector3(0, 1.5f, 0);
-            camera.transform.rotation = Quaternion.Euler(10, 30, 0);
-        }
+        arCamera.transform.position = BlackCamera.transform.position = new Vector3(0, 1.5f, 0);
+        arCamera.transform.rotation = BlackCamera.transform.rotation = Quaternion.Euler(10, 30, 0);
         var camManager = arCamera.gameObject.AddComponent<ARCameraManager>();
         camManager.subsystem.TryAcquireLatestCpuImage(out var image);
-        BlackCamera.targetTexture = new RenderTexture(image.width, image.height, 24);
         var video = Add<CustomVideoRender>("Video");
         Wire(video, "camManager", camManager, "agora", Add<CustomAgoraVideo>("Agora Video"), "renderCamera", BlackCamera);
         video.ChromaMaterial = new Material();
-        video.CameraRenderTex = BlackCamera.targetTexture;
+        video.CameraRenderTex = BlackCamera.targetTexture = new RenderTexture(image.width, image.height, 24);
         video.Target = new RenderTexture(image.width, image.height, 0);
         cue.ArCamera = arCamera;
         cue.MarkerPrefab = Inactive("Marker");
@@ -77,7 +71,7 @@ public class RoleScene
     public bool Act(string line)
     {
         var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        float Number(int i) => float.Parse(words[i], CultureInfo.InvariantCulture);
+        float Number(int i) => float.TryParse(words.ElementAtOrDefault(i), CultureInfo.InvariantCulture, out var n) ? n : float.NaN;
         switch (words.FirstOrDefault())
         {
             case "ids":
@@ -90,14 +84,14 @@ public class RoleScene
             case "name":
                 NameField.text = line.Trim().Substring(4).Trim();
                 break;
-            case "mode" when Cues:
+            case "mode" when Cues && Number(1) >= 0:
                 Cues._pointerMode = (int)Number(1);
                 break;
-            case "click" when Cues:
+            case "click" when Cues && Number(1) + Number(2) >= 0:
                 Input.mousePosition = new Vector2(Number(1), Number(2));
                 Cues.OnPointerClick(new PointerEventData { position = Input.mousePosition });
                 break;
-            case "meshes" when MeshesButton:
+            case "meshes" when Cues:
                 MeshesButton.onClick.Invoke();
                 break;
             case "scene":
@@ -124,7 +118,7 @@ public class RoleScene
         return go;
     }
 
-    /// <summary>Sets serialized fields by name, as Unity's scene loading does.</summary>
+    // Sets private serialized fields by name, as Unity's scene loading does.
     private static void Wire(object target, params object[] namesAndValues)
     {
         for (int i = 0; i < namesAndValues.Length; i += 2)

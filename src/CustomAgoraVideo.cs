@@ -1,4 +1,3 @@
-using System;
 using agora_gaming_rtc;
 using UnityEngine;
 
@@ -33,8 +32,7 @@ public class CustomAgoraVideo : MonoBehaviour
             format = ExternalVideoFrame.VIDEO_PIXEL_FORMAT.VIDEO_PIXEL_RGBA,
             buffer = texture.GetRawTextureData(),
             stride = texture.width,
-            height = texture.height,
-            timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
+            height = texture.height
         };
         rtcEngine.PushVideoFrame(frame);
         // CustomVideoRender's UseFrame clears Ready and waits for it to be set again.

@@ -5,7 +5,8 @@ namespace Demo
 {
     /// <summary>
     /// Sends pointer cues to the other player by RPC. On the phone each cue shows as a marker at its
-    /// viewport point, Distance in front of the AR camera; the cursor updates of mode 99 move one marker.
+    /// viewport point, Distance in front of the AR camera, that its NewPointerScript orients; the cursor
+    /// updates of mode 99 move one marker.
     /// </summary>
     public class PhotonCue : MonoBehaviourPun
     {
@@ -31,7 +32,7 @@ namespace Demo
                 return;
             }
 
-            var marker = Instantiate(MarkerPrefab, position, ArCamera.transform.rotation);
+            var marker = Instantiate(MarkerPrefab, position, Quaternion.identity);
             if (mode == 99)
                 cursor = marker;
         }

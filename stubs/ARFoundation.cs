@@ -1,6 +1,5 @@
-// Stand-in for AR Foundation and ARSubsystems, a plain device: the camera's CPU image is the binary PPM (P6)
-// named by AR_CAMERA_IMAGE, none without it; the OBJ files (v and triangle f lines) of the folder AR_MESHES
-// are reported as added meshes on the mesh manager's first frame.
+// Stand-in for AR Foundation, a plain device: the camera image is the PPM (P6) at AR_CAMERA_IMAGE; the OBJ
+// files in AR_MESHES are reported as added meshes on the mesh manager's first frame.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -56,17 +55,15 @@ namespace UnityEngine.XR.ARSubsystems
         public int GetConvertedDataSize(ConversionParams conversionParams) =>
             conversionParams.outputDimensions.x * conversionParams.outputDimensions.y * 4;
 
-        /// <summary>RGB to RGBA32, the input rectangle scaled to the output size (nearest pixel), mirrored on X if asked.</summary>
+        /// <summary>The whole image from RGB to RGBA32, mirrored on X if asked.</summary>
         public void Convert(ConversionParams p, NativeArray<byte> destinationBuffer)
         {
-            int w = p.outputDimensions.x, h = p.outputDimensions.y;
             bool mirror = (p.transformation & Transformation.MirrorX) != 0;
-            for (int y = 0; y < h; y++)
-                for (int x = 0; x < w; x++)
+            for (int y = 0; y < height; y++)
+                for (int x = 0; x < width; x++)
                 {
-                    int sx = p.inputRect.x + (mirror ? w - 1 - x : x) * p.inputRect.width / w;
-                    int s = ((p.inputRect.y + y * p.inputRect.height / h) * width + sx) * 3, d = (y * w + x) * 4;
-                    Array.Copy(rgb, s, destinationBuffer.array, d, 3);
+                    int d = (y * width + x) * 4;
+                    Array.Copy(rgb, (y * width + (mirror ? width - 1 - x : x)) * 3, destinationBuffer.array, d, 3);
                     destinationBuffer.array[d + 3] = 255;
                 }
         }
@@ -86,12 +83,10 @@ namespace UnityEngine.XR.ARFoundation
 
     public struct ARCameraFrameEventArgs
     {
-        public List<Texture2D> textures { get; set; }
-        public List<int> propertyNameIds { get; set; }
-        public Matrix4x4? displayMatrix { get; set; }
-        public Matrix4x4? projectionMatrix { get; set; }
-        public List<string> enabledMaterialKeywords { get; set; }
-        public List<string> disabledMaterialKeywords { get; set; }
+        public List<Texture2D> textures;
+        public List<int> propertyNameIds;
+        public Matrix4x4? displayMatrix, projectionMatrix;
+        public List<string> enabledMaterialKeywords, disabledMaterialKeywords;
     }
 
     public struct ARMeshesChangedEventArgs
@@ -121,13 +116,13 @@ namespace UnityEngine.XR.ARFoundation
             var triangles = new List<int>();
             foreach (var p in File.ReadLines(file).Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries)))
             {
+                float F(int i) => float.Parse(p[i], CultureInfo.InvariantCulture);
                 if (p.Length >= 4 && p[0] == "v")
-                    vertices.Add(new Vector3(float.Parse(p[1], CultureInfo.InvariantCulture), float.Parse(p[2], CultureInfo.InvariantCulture), float.Parse(p[3], CultureInfo.InvariantCulture)));
+                    vertices.Add(new Vector3(F(1), F(2), F(3)));
                 else if (p.Length == 4 && p[0] == "f")
                     triangles.AddRange(p.Skip(1).Select(v => int.Parse(v.Split('/')[0]) - 1));
             }
             var filter = new GameObject(Path.GetFileNameWithoutExtension(file)).AddComponent<MeshFilter>();
-            filter.transform.parent = transform;
             filter.mesh = new Mesh { vertices = vertices.ToArray(), triangles = triangles.ToArray() };
             return filter;
         }

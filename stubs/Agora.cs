@@ -1,6 +1,5 @@
-// Stand-in for Agora's Unity SDK 3.x, a plain server: engines that joined the same channel with the same
-// app ID learn of each other's user over the stand-ins' link; a pushed frame reaches the other player's
-// VideoSurface for the sender, which prints the size and first pixel of the first frame of each size.
+// Stand-in for Agora's Unity SDK 3.x, a plain server: engines in one channel learn of each other's user over
+// the stand-ins' link; a pushed frame reaches the other's VideoSurface, which prints each new size it shows.
 using System;
 using System.Collections.Generic;
 using Standins;
@@ -21,16 +20,12 @@ public struct ExternalVideoFrame
     public byte[] buffer;
     public int stride;
     public int height;
-    public long timestamp;
 }
 
 public class IRtcEngine
 {
     private static IRtcEngine engine;
-    private readonly string appId;
-    private readonly Link link = Link.Shared;
     private readonly HashSet<uint> users = new HashSet<uint>();
-    private GameObject callbackObject;
     private string room;
     private uint uid;
     private int greeted;
@@ -38,65 +33,46 @@ public class IRtcEngine
     public OnJoinChannelSuccessHandler OnJoinChannelSuccess;
     public OnUserJoinedHandler OnUserJoined;
 
-    private IRtcEngine(string appId) { this.appId = appId; }
+    public static IRtcEngine GetEngine(string appId) => engine ??= new IRtcEngine();
 
-    public static IRtcEngine GetEngine(string appId) => engine ??= new IRtcEngine(appId);
-
-    public static void Destroy()
-    {
-        if (engine != null)
-            UnityEngine.Object.Destroy(engine.callbackObject);
-        engine = null;
-    }
+    public static void Destroy() => engine = null;
 
     public int EnableVideo() => 0;
     public int SetExternalVideoSource(bool enable, bool useTexture) => 0;
 
     public int JoinChannel(string channelName, string info, uint uid)
     {
-        if (string.IsNullOrEmpty(appId))
-        {
-            Debug.LogError("Agora: invalid app ID, not joined");
-            return -2;
-        }
-        room = appId + "/" + channelName;
+        room = channelName;
         this.uid = uid != 0 ? uid : (uint)Random.Shared.Next(1, int.MaxValue);
-        callbackObject = new GameObject("AgoraRtcEngine");
-        callbackObject.AddComponent<AgoraCallbacks>().engine = this;
+        new GameObject("AgoraRtcEngine").AddComponent<AgoraCallbacks>().engine = this;
         return 0;
     }
 
     public int PushVideoFrame(ExternalVideoFrame frame)
     {
-        if (room == null)
-            return -7;
-        link.Send("agora", "frame", room, (int)uid, frame.stride, frame.height, frame.buffer);
+        Link.Shared.Send("agora", "frame", room, (int)uid, frame.stride, frame.height, frame.buffer);
         return 0;
     }
 
     internal void Dispatch()
     {
+        var link = Link.Shared;
         if (greeted == 0)
-            OnJoinChannelSuccess?.Invoke(room.Substring(appId.Length + 1), uid, 0);
+            OnJoinChannelSuccess?.Invoke(room, uid, 0);
+        // Each peer that the link meets is told of this user.
         if (greeted != link.Connections + 1)
-        {
-            greeted = link.Connections + 1;
             link.Send("agora", "join", room, (int)uid);
-        }
+        greeted = link.Connections + 1;
         while (link.TryReceive("agora", out var m))
         {
             var user = (uint)(int)m[3];
             if ((string)m[2] != room)
                 continue;
             if ((string)m[1] == "frame")
-            {
-                foreach (var surface in UnityEngine.Object.FindObjectsOfType<VideoSurface>())
-                    surface.Show(user, (int)m[4], (int)m[5], (byte[])m[6]);
-                continue;
-            }
-            if ((string)m[1] == "join")
+                Array.ForEach(UnityEngine.Object.FindObjectsOfType<VideoSurface>(), s => s.Show(user, (int)m[4], (int)m[5], (byte[])m[6]));
+            else if ((string)m[1] == "join")
                 link.Send("agora", "here", room, (int)uid);
-            if (users.Add(user))
+            if ((string)m[1] != "frame" && users.Add(user))
                 OnUserJoined?.Invoke(user, 0);
         }
     }
@@ -121,8 +97,7 @@ public class VideoSurface : MonoBehaviour
     {
         if (!enable || user != uid || (width == shownWidth && height == shownHeight))
             return;
-        shownWidth = width;
-        shownHeight = height;
+        (shownWidth, shownHeight) = (width, height);
         Debug.Log($"VideoSurface: user {uid} shows {width}x{height}, first pixel ({rgba[0]}, {rgba[1]}, {rgba[2]}, {rgba[3]})");
     }
 }

@@ -1,6 +1,5 @@
-// Stand-in for Photon PUN 2, a plain game server: the players meet on the stand-ins' link; the connect and
-// room callbacks fire in the next frame; an RPC (by ViewID and method name) or event for Others reaches the
-// other player in its frame loop; an empty app ID is refused and outside a room nothing is sent, as in PUN.
+// Stand-in for Photon PUN 2, a plain game server: the players meet on the stand-ins' link; callbacks, RPCs and
+// events arrive in the frame loop; an empty app ID is refused and outside a room nothing is sent, as in PUN.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,159 +9,113 @@ using Photon.Realtime;
 using Standins;
 using UnityEngine;
 
-namespace ExitGames.Client.Photon
-{
-    public class EventData
-    {
-        public byte Code;
-        public object CustomData { get; set; }
-    }
+namespace Photon.Pun;
 
-    public struct SendOptions
-    {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-    }
+public enum RpcTarget { Others = 1 }
+
+[AttributeUsage(AttributeTargets.Method)]
+public sealed class PunRPC : Attribute { }
+
+public class PhotonView : MonoBehaviour
+{
+    public int ViewID;
+
+    public void RPC(string methodName, RpcTarget target, params object[] parameters) =>
+        PhotonNetwork.Send(new object[] { "pun", "rpc", ViewID, methodName }.Concat(parameters).ToArray());
 }
 
-namespace Photon.Realtime
+public class MonoBehaviourPun : MonoBehaviour
 {
-    public class AppSettings
-    {
-        public string AppIdRealtime;
-        public string FixedRegion;
-        public bool UseNameServer = true;
-    }
-
-    public enum ReceiverGroup { Others = 0 }
-
-    public enum EventCaching : byte { DoNotCache = 0 }
-
-    public class RaiseEventOptions
-    {
-        public ReceiverGroup Receivers;
-        public EventCaching CachingOption;
-    }
-
-    public class LoadBalancingClient
-    {
-        public event Action<EventData> EventReceived;
-        internal void OnEvent(EventData data) => EventReceived?.Invoke(data);
-    }
+    public PhotonView photonView => GetComponent<PhotonView>();
 }
 
-namespace Photon.Pun
+public class MonoBehaviourPunCallbacks : MonoBehaviourPun
 {
-    public enum RpcTarget { Others = 1 }
+    public virtual void OnEnable() => PhotonNetwork.targets.Add(this);
+    public virtual void OnDisable() => PhotonNetwork.targets.Remove(this);
+    public virtual void OnConnectedToMaster() { }
+    public virtual void OnJoinedRoom() { }
+}
 
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed class PunRPC : Attribute { }
+public class PhotonHandler : MonoBehaviour
+{
+    void Update() => PhotonNetwork.Dispatch();
+}
 
-    public class PhotonView : MonoBehaviour
+public static class PhotonNetwork
+{
+    internal static readonly List<MonoBehaviourPunCallbacks> targets = new List<MonoBehaviourPunCallbacks>();
+    private static readonly Queue<Action> callbacks = new Queue<Action>();
+    private static PhotonHandler handler;
+
+    public static LoadBalancingClient NetworkingClient { get; } = new LoadBalancingClient();
+    public static bool IsConnected { get; private set; }
+    public static bool InRoom { get; private set; }
+
+    public static bool ConnectUsingSettings(AppSettings appSettings)
     {
-        public int ViewID;
-
-        public void RPC(string methodName, RpcTarget target, params object[] parameters) =>
-            PhotonNetwork.Send(new object[] { "pun", "rpc", ViewID, methodName }.Concat(parameters).ToArray());
-    }
-
-    public class MonoBehaviourPun : MonoBehaviour
-    {
-        public PhotonView photonView => GetComponent<PhotonView>();
-    }
-
-    public class MonoBehaviourPunCallbacks : MonoBehaviourPun
-    {
-        public virtual void OnEnable() => PhotonNetwork.targets.Add(this);
-        public virtual void OnDisable() => PhotonNetwork.targets.Remove(this);
-        public virtual void OnConnectedToMaster() { }
-        public virtual void OnJoinedRoom() { }
-    }
-
-    public class PhotonHandler : MonoBehaviour
-    {
-        void Update() => PhotonNetwork.Dispatch();
-    }
-
-    public static class PhotonNetwork
-    {
-        internal static readonly List<MonoBehaviourPunCallbacks> targets = new List<MonoBehaviourPunCallbacks>();
-        private static readonly Queue<Action> callbacks = new Queue<Action>();
-        private static PhotonHandler handler;
-
-        public static LoadBalancingClient NetworkingClient { get; } = new LoadBalancingClient();
-        public static bool IsConnected { get; private set; }
-        public static bool InRoom { get; private set; }
-
-        public static bool ConnectUsingSettings(AppSettings appSettings)
+        if (string.IsNullOrEmpty(appSettings.AppIdRealtime))
         {
-            if (string.IsNullOrEmpty(appSettings.AppIdRealtime))
-            {
-                Debug.LogError("PUN: can not connect, the AppId is empty");
-                return false;
-            }
-            if (!handler)
-                handler = new GameObject("PhotonMono").AddComponent<PhotonHandler>();
+            Debug.LogError("PUN: can not connect, the AppId is empty");
+            return false;
+        }
+        if (!handler)
+            handler = new GameObject("PhotonMono").AddComponent<PhotonHandler>();
+        callbacks.Enqueue(() =>
+        {
+            IsConnected = true;
+            Debug.Log("PUN: connected to the master server, region " + appSettings.FixedRegion);
+            targets.ToList().ForEach(t => t.OnConnectedToMaster());
+        });
+        return true;
+    }
+
+    public static bool JoinRandomOrCreateRoom()
+    {
+        if (IsConnected)
             callbacks.Enqueue(() =>
             {
-                IsConnected = true;
-                Debug.Log("PUN: connected to the master server, region " + appSettings.FixedRegion);
-                targets.ToList().ForEach(t => t.OnConnectedToMaster());
+                InRoom = true;
+                Debug.Log("PUN: joined the room");
+                targets.ToList().ForEach(t => t.OnJoinedRoom());
             });
-            return true;
-        }
+        return IsConnected;
+    }
 
-        public static bool JoinRandomOrCreateRoom()
-        {
-            if (IsConnected)
-                callbacks.Enqueue(() =>
-                {
-                    InRoom = true;
-                    Debug.Log("PUN: joined the room");
-                    targets.ToList().ForEach(t => t.OnJoinedRoom());
-                });
-            return IsConnected;
-        }
+    public static void Disconnect()
+    {
+        IsConnected = InRoom = false;
+        callbacks.Clear();
+    }
 
-        public static void Disconnect()
-        {
-            IsConnected = InRoom = false;
-            callbacks.Clear();
-        }
+    public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions) =>
+        Send("pun", "event", (int)eventCode, eventContent);
 
-        public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions) =>
-            Send("pun", "event", (int)eventCode, eventContent);
+    internal static bool Send(params object[] message)
+    {
+        if (!InRoom)
+            Debug.LogError("PUN: not in a room, " + message[1] + " not sent");
+        else
+            Link.Shared.Send(message);
+        return InRoom;
+    }
 
-        internal static bool Send(params object[] message)
+    internal static void Dispatch()
+    {
+        while (callbacks.Count > 0)
+            callbacks.Dequeue()();
+        while (Link.Shared.TryReceive("pun", out var m))
         {
             if (!InRoom)
-                Debug.LogError("PUN: not in a room, " + message[1] + " not sent");
-            else
-                Link.Shared.Send(message);
-            return InRoom;
-        }
-
-        internal static void Dispatch()
-        {
-            while (callbacks.Count > 0)
-                callbacks.Dequeue()();
-            while (Link.Shared.TryReceive("pun", out var m))
+                continue;
+            if ((string)m[1] == "event")
             {
-                if (!InRoom)
-                    continue;
-                if ((string)m[1] == "event")
-                {
-                    NetworkingClient.OnEvent(new EventData { Code = (byte)(int)m[2], CustomData = m[3] });
-                    continue;
-                }
-                var view = UnityEngine.Object.FindObjectsOfType<PhotonView>().FirstOrDefault(v => v.ViewID == (int)m[2]);
-                var method = view?.gameObject.components.Select(c => c.GetType().GetMethod((string)m[3]))
-                    .FirstOrDefault(rpc => rpc != null && rpc.IsDefined(typeof(PunRPC)));
-                if (method == null)
-                    Debug.LogError("PUN: RPC " + m[3] + " not found on PhotonView " + m[2]);
-                else
-                    method.Invoke(view.gameObject.components.First(method.DeclaringType.IsInstanceOfType), m[4..]);
+                NetworkingClient.OnEvent(new EventData { Code = (byte)(int)m[2], CustomData = m[3] });
+                continue;
             }
+            var rpc = UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Select(c => (c, method: c.GetType().GetMethod((string)m[3])))
+                .First(t => t.method?.IsDefined(typeof(PunRPC)) == true && t.c.GetComponent<PhotonView>()?.ViewID == (int)m[2]);
+            rpc.method.Invoke(rpc.c, m[4..]);
         }
     }
 }

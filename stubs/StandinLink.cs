@@ -1,6 +1,5 @@
-// The stand-ins' own loopback link (no real package), shared by Photon's and Agora's: two players meet on
-// 127.0.0.1 at STANDIN_PORT, the first listens and the other connects; a message is an array of ints,
-// floats, strings and byte arrays whose first item names its channel; with no peer it is dropped.
+// The stand-ins' own loopback link (no real package) for Photon's and Agora's: players meet on 127.0.0.1 at
+// STANDIN_PORT, the first listens; a message is items whose first names its channel; with no peer it is dropped.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -30,7 +29,7 @@ public sealed class Link : IDisposable
 
     public bool Connected => writer != null;
 
-    /// <summary>How many peers this link has met, so that a player can greet each new one.</summary>
+    // How many peers this link has met, so that a player can greet each new one.
     public int Connections { get; private set; }
 
     public void Send(params object[] message)
@@ -39,11 +38,20 @@ public sealed class Link : IDisposable
         {
             try
             {
-                if (writer != null)
+                if (writer == null)
+                    return;
+                writer.Write(message.Length);
+                foreach (var item in message)
                 {
-                    Write(writer, message);
-                    writer.Flush();
+                    switch (item)
+                    {
+                        case int i: writer.Write('i'); writer.Write(i); break;
+                        case float f: writer.Write('f'); writer.Write(f); break;
+                        case string s: writer.Write('s'); writer.Write(s); break;
+                        default: writer.Write('b'); writer.Write(((byte[])item).Length); writer.Write((byte[])item); break;
+                    }
                 }
+                writer.Flush();
             }
             catch (IOException)
             {
@@ -104,34 +112,18 @@ public sealed class Link : IDisposable
 
     private TcpClient Meet()
     {
-        var client = new TcpClient();
         try
         {
+            var client = new TcpClient();
             client.Connect(IPAddress.Loopback, port);
             return client;
         }
         catch (SocketException)
         {
-            client.Dispose();
+            var l = new TcpListener(IPAddress.Loopback, port);
+            l.Start();
+            return (listener = l).AcceptTcpClient();
         }
-        var l = new TcpListener(IPAddress.Loopback, port);
-        l.Start();
-        return (listener = l).AcceptTcpClient();
     }
 
-    private static void Write(BinaryWriter w, object[] message)
-    {
-        w.Write(message.Length);
-        foreach (var item in message)
-        {
-            switch (item)
-            {
-                case int i: w.Write('i'); w.Write(i); break;
-                case float f: w.Write('f'); w.Write(f); break;
-                case string s: w.Write('s'); w.Write(s); break;
-                case byte[] b: w.Write('b'); w.Write(b.Length); w.Write(b); break;
-                default: throw new ArgumentException("The link carries no " + item?.GetType());
-            }
-        }
-    }
 }

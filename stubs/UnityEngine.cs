@@ -1,6 +1,5 @@
-// Stand-in for the Unity engine (UnityEngine): one global scene of GameObjects with world poses, and Unity's
-// player loop as PlayerLoop (the stand-in's own), which the player and the tests drive. Script exceptions
-// are logged, as Unity does. An inactive original stands for a prefab asset: its clones are active.
+// Stand-in for the Unity engine (UnityEngine): one global scene with world poses, and Unity's player loop as
+// PlayerLoop (the stand-in's own). An inactive original stands for a prefab asset: its clones are active.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,11 +12,9 @@ namespace UnityEngine;
 
 public class Object
 {
-    private static int nextId;
-    private int id = ++nextId;
     internal bool destroyed;
     public string name { get; set; } = "";
-    public int GetInstanceID() => id;
+    public int GetInstanceID() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 
     // A destroyed object equals null, as in Unity.
     public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
@@ -29,14 +26,8 @@ public class Object
         var copy = new GameObject(original.name + "(Clone)");
         copy.transform.position = position;
         copy.transform.rotation = rotation;
-        copy.transform.localScale = original.transform.localScale;
-        copy.transform.parent = parent;
         foreach (var component in original.components.Where(c => !(c is Transform)))
-        {
-            var clone = (Component)component.MemberwiseClone();
-            clone.id = ++nextId;
-            copy.Attach(clone);
-        }
+            copy.Attach((Component)component.MemberwiseClone());
         return copy;
     }
 
@@ -103,7 +94,6 @@ public class Transform : Component
     public Vector3 position { get; set; }
     public Quaternion rotation { get; set; } = Quaternion.identity;
     public Vector3 localScale { get; set; } = Vector3.one;
-    public Transform parent { get; set; }
     public Vector3 forward => rotation * Vector3.forward;
     public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(localScale, p);
     public Vector3 InverseTransformPoint(Vector3 p)
@@ -135,7 +125,6 @@ public sealed class Coroutine
 {
     internal IEnumerator routine;
     internal object wait;
-    internal float until;
     internal int frame;
 }
 
@@ -162,7 +151,6 @@ public static class PlayerLoop
     internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
     internal static readonly List<(Object obj, float at)> doomed = new List<(Object, float)>();
     private static readonly HashSet<Component> awoken = new HashSet<Component>(), started = new HashSet<Component>();
-    private static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
     internal static bool running;
     private static int frameCount;
 
@@ -179,17 +167,11 @@ public static class PlayerLoop
         running = false;
     }
 
-    /// <summary>Serialized string fields still null become "", as the inspector leaves them; then Awake and OnEnable.</summary>
+    // Starts the scene once its fields are set.
     public static void Begin()
     {
         running = true;
-        foreach (var c in Components)
-        {
-            foreach (var f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                if (f.FieldType == typeof(string) && f.GetValue(c) == null && (f.IsPublic || f.IsDefined(typeof(SerializeField))))
-                    f.SetValue(c, "");
-            Enable(c);
-        }
+        Components.ForEach(Enable);
     }
 
     public static void Frame(float deltaTime)
@@ -203,7 +185,7 @@ public static class PlayerLoop
                 Call(c, "Start");
             Call(c, "Update");
         }
-        Resume(c => c.frame < frameCount && (c.wait is WaitForSeconds ? Time.time >= c.until : !(c.wait is WaitForEndOfFrame)));
+        Resume(c => c.frame < frameCount && (c.wait is float until ? Time.time >= until : !(c.wait is WaitForEndOfFrame)));
         Resume(c => c.wait is WaitForEndOfFrame);
         foreach (var d in doomed.Where(d => d.at <= Time.time).ToList())
         {
@@ -227,12 +209,14 @@ public static class PlayerLoop
 
     private static void Remove(Object obj)
     {
+        if (!obj)
+            return;
         if (obj is GameObject go)
         {
             objects.Remove(go);
             go.components.ToList().ForEach(Remove);
         }
-        else if (obj is Component c && !c.destroyed)
+        else if (obj is Component c)
         {
             c.gameObject.components.Remove(c);
             if (c.gameObject.activeSelf)
@@ -249,9 +233,9 @@ public static class PlayerLoop
         {
             if (c.routine.MoveNext())
             {
-                c.wait = c.routine.Current;
+                // A WaitForSeconds becomes the time when it is over.
+                c.wait = c.routine.Current is WaitForSeconds w ? Time.time + w.seconds : c.routine.Current;
                 c.frame = frameCount;
-                c.until = Time.time + ((c.wait as WaitForSeconds)?.seconds ?? 0);
                 return;
             }
         }
@@ -264,12 +248,9 @@ public static class PlayerLoop
 
     internal static void Call(Component c, string name)
     {
-        if (!methods.TryGetValue((c.GetType(), name), out var method))
-        {
-            for (var t = c.GetType(); method == null && t != null; t = t.BaseType)
-                method = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, Type.EmptyTypes);
-            methods[(c.GetType(), name)] = method;
-        }
+        MethodInfo method = null;
+        for (var t = c.GetType(); method == null && t != null; t = t.BaseType)
+            method = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, Type.EmptyTypes);
         try
         {
             method?.Invoke(c, null);
@@ -289,7 +270,6 @@ public static class Time
 
 public static class Input
 {
-    /// <summary>Set by the player, which stands in for the mouse.</summary>
     public static Vector3 mousePosition { get; set; }
 }
 
@@ -305,32 +285,23 @@ public static class Application
     public static string persistentDataPath => Environment.GetEnvironmentVariable("PLAYER_DATA") ?? Environment.CurrentDirectory;
 }
 
-/// <summary>Kept as JSON in PlayerPrefs.json in the player's data folder.</summary>
+/// <summary>Kept as JSON in PlayerPrefs.json in the player's data folder, written as soon as a value is set.</summary>
 public static class PlayerPrefs
 {
-    private static string loadedFrom;
-    private static Dictionary<string, string> prefs;
     private static string FilePath => Path.Combine(Application.persistentDataPath, "PlayerPrefs.json");
+    private static Dictionary<string, string> Read() =>
+        File.Exists(FilePath) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FilePath)) : new Dictionary<string, string>();
 
-    private static Dictionary<string, string> Prefs
-    {
-        get
-        {
-            if (loadedFrom != FilePath)
-                prefs = File.Exists(loadedFrom = FilePath)
-                    ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FilePath))
-                    : new Dictionary<string, string>();
-            return prefs;
-        }
-    }
+    public static bool HasKey(string key) => Read().ContainsKey(key);
+    public static string GetString(string key) => Read().GetValueOrDefault(key, "");
+    public static void Save() { }
 
-    public static bool HasKey(string key) => Prefs.ContainsKey(key);
-    public static string GetString(string key) => Prefs.GetValueOrDefault(key, "");
-    public static void SetString(string key, string value) => Prefs[key] = value;
-    public static void Save()
+    public static void SetString(string key, string value)
     {
+        var prefs = Read();
+        prefs[key] = value;
         Directory.CreateDirectory(Application.persistentDataPath);
-        File.WriteAllText(FilePath, JsonSerializer.Serialize(Prefs));
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(prefs));
     }
 }
 

@@ -14,12 +14,7 @@ public class Texture : Object
     public int width { get; }
     public int height { get; }
 
-    protected Texture(int width, int height)
-    {
-        this.width = width;
-        this.height = height;
-        data = new byte[width * height * 4];
-    }
+    protected Texture(int width, int height) => (this.width, this.height, data) = (width, height, new byte[width * height * 4]);
 }
 
 public class Texture2D : Texture
@@ -29,7 +24,6 @@ public class Texture2D : Texture
     public byte[] GetRawTextureData() => (byte[])data.Clone();
     public void Apply() { }
 
-    /// <summary>Copies the source rectangle of RenderTexture.active to (destX, destY).</summary>
     public void ReadPixels(Rect source, int destX, int destY)
     {
         var active = RenderTexture.active;
@@ -54,36 +48,25 @@ public static class Shader
 
 public class Material : Object
 {
-    private readonly Dictionary<int, object> properties = new Dictionary<int, object>();
-    private readonly HashSet<string> keywords = new HashSet<string>();
+    // Property values by ID, and the enabled keywords by name.
+    private readonly Dictionary<object, object> properties = new Dictionary<object, object>();
 
     public Material() { }
-    public Material(Material source)
-    {
-        properties = new Dictionary<int, object>(source.properties);
-        keywords = new HashSet<string>(source.keywords);
-    }
+    public Material(Material source) { properties = new Dictionary<object, object>(source.properties); }
 
     public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
     public void SetTexture(int nameID, Texture value) => properties[nameID] = value;
     public Texture GetTexture(string name) => properties.TryGetValue(Shader.PropertyToID(name), out var t) ? (Texture)t : null;
     public void SetMatrix(int nameID, Matrix4x4 value) => properties[nameID] = value;
-    public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-    public void EnableKeyword(string keyword) => keywords.Add(keyword);
-    public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+    public bool IsKeywordEnabled(string keyword) => properties.ContainsKey(keyword);
+    public void EnableKeyword(string keyword) => properties[keyword] = true;
+    public void DisableKeyword(string keyword) => properties.Remove(keyword);
 }
 
 public static class Graphics
 {
-    /// <summary>Copies mat's _MainTex into dest, scaled to its size (nearest pixel).</summary>
-    public static void Blit(Texture source, RenderTexture dest, Material mat)
-    {
-        var src = mat.GetTexture("_MainTex");
-        for (int y = 0; y < dest.height; y++)
-            for (int x = 0; x < dest.width; x++)
-                Array.Copy(src.data, (y * src.height / dest.height * src.width + x * src.width / dest.width) * 4,
-                    dest.data, (y * dest.width + x) * 4, 4);
-    }
+    /// <summary>Copies mat's _MainTex, of the same size, into dest.</summary>
+    public static void Blit(Texture source, RenderTexture dest, Material mat) => Array.Copy(mat.GetTexture("_MainTex").data, dest.data, dest.data.Length);
 }
 
 public class Camera : Behaviour
@@ -124,7 +107,7 @@ public sealed class Mesh : Object
     public int vertexCount => vertices.Length;
     public bool isReadable => true;
 
-    /// <summary>Each vertex gets the normalized sum of its triangles' (area-weighted) normals.</summary>
+    // Each vertex gets the normalized sum of its triangles' normals, weighted by area.
     public void RecalculateNormals()
     {
         var sums = new Vector3[vertices.Length];

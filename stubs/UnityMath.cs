@@ -3,45 +3,34 @@ using System;
 
 namespace UnityEngine;
 
-public struct Vector2
+public record struct Vector2(float x, float y)
 {
-    public float x, y;
-    public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => new Vector2(0, 0);
     public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
     public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
 }
 
-public struct Vector2Int
-{
-    public int x, y;
-    public Vector2Int(int x, int y) { this.x = x; this.y = y; }
-}
+public record struct Vector2Int(int x, int y);
 
-public struct Vector3
+public record struct Vector3(float x, float y, float z)
 {
-    public float x, y, z;
-    public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
     public static Vector3 zero => new Vector3(0, 0, 0);
     public static Vector3 one => new Vector3(1, 1, 1);
     public static Vector3 up => new Vector3(0, 1, 0);
     public static Vector3 forward => new Vector3(0, 0, 1);
     public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
-    public Vector3 normalized => magnitude > 0 ? this / magnitude : zero;
+    public Vector3 normalized => magnitude > 0 ? this * (1 / magnitude) : zero;
     public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-    public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
     public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 Cross(Vector3 a, Vector3 b) =>
         new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
 }
 
-public struct Quaternion
+public record struct Quaternion(float x, float y, float z, float w)
 {
-    public float x, y, z, w;
-    public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public static Quaternion identity => new Quaternion(0, 0, 0, 1);
 
     public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
@@ -83,21 +72,15 @@ public struct Quaternion
     public override string ToString() => $"({x:F2}, {y:F2}, {z:F2}, {w:F2})";
 }
 
-public struct Rect
+public record struct Rect(float x, float y, float width, float height)
 {
-    public float x, y, width, height;
-    public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     public float xMin => x;
     public float xMax => x + width;
     public float yMin => y;
     public float yMax => y + height;
 }
 
-public struct RectInt
-{
-    public int x, y, width, height;
-    public RectInt(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-}
+public record struct RectInt(int x, int y, int width, int height);
 
 public struct Matrix4x4
 {

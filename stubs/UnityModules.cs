@@ -5,7 +5,7 @@ namespace UnityEngine.SceneManagement
 {
     public static class SceneManager
     {
-        /// <summary>The stand-in has no scene assets: loading a scene empties it, and the caller builds it.</summary>
+        // No scene assets here: loading a scene empties it, and the caller builds it.
         public static void LoadScene(string sceneName) => PlayerLoop.Clear();
     }
 }

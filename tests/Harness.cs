@@ -11,12 +11,9 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 // Starts a role's scene as the player does, runs its frames, and plays the other player over the link.
 static class Harness
 {
-    public static StringWriter Log;
     static readonly int Port = FreePort();
 
     static int FreePort()
@@ -38,7 +35,6 @@ static class Harness
         Environment.SetEnvironmentVariable("PLAYER_DATA", data ?? Folder());
         Environment.SetEnvironmentVariable("AR_CAMERA_IMAGE", camera);
         Environment.SetEnvironmentVariable("AR_MESHES", meshes);
-        Console.SetOut(Log = new StringWriter());
         SceneManager.LoadScene("Test");
         var scene = new RoleScene(desktop);
         PlayerLoop.Begin();
