@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Unity.Collections;
 using UnityEngine.XR.ARSubsystems;
 
@@ -21,11 +22,9 @@ namespace UnityEngine.XR.ARSubsystems
             if (image.rgb == null && File.Exists(path))
             {
                 var bytes = File.ReadAllBytes(path);
-                var header = Encoding.ASCII.GetString(bytes, 0, Math.Min(bytes.Length, 64)).Split((char[])null, 5, StringSplitOptions.RemoveEmptyEntries);
-                if (header[0] != "P6")
-                    throw new InvalidDataException("AR_CAMERA_IMAGE is not a binary PPM (P6)");
+                // P6, width, height and maxval, with # comments; the pixels end the file.
+                var header = Regex.Replace(Encoding.ASCII.GetString(bytes, 0, Math.Min(bytes.Length, 256)), "#.*", "").Split((char[])null, 5, StringSplitOptions.RemoveEmptyEntries);
                 int width = int.Parse(header[1]), height = int.Parse(header[2]);
-                // The pixels end the file.
                 image = new XRCpuImage { width = width, height = height, rgb = bytes[^(width * height * 3)..] };
             }
             cpuImage = image;
