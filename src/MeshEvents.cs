@@ -9,7 +9,7 @@ using UnityEngine.XR.ARFoundation;
 
 /// <summary>
 /// Collects AR meshes on the phone, sends them one by one to the other clients through Photon event
-/// code 10 when requested, and rebuilds received meshes.
+/// code 10 when requested, and rebuilds and saves received meshes.
 /// </summary>
 public class MeshEvents : MonoBehaviourPun
 {

@@ -5,7 +5,7 @@ using UnityEngine;
 
 /// <summary>
 /// Loads the Photon app ID and Agora ID from PlayerPrefs, shows the settings or start panel, and
-/// connects Photon when the user accepts.
+/// connects Photon when the user accepts, then joins the room.
 /// </summary>
 public class PhotonAgoraIdManagement : MonoBehaviourPunCallbacks
 {
