@@ -179,7 +179,7 @@ public static class PlayerLoop
         frameCount++;
         Time.deltaTime = deltaTime;
         Time.time += deltaTime;
-        foreach (var c in Components.Where(c => !c.destroyed && c is MonoBehaviour b && b.enabled))
+        foreach (var c in Components.Where(c => c is MonoBehaviour b && b.enabled))
         {
             if (started.Add(c))
                 Call(c, "Start");

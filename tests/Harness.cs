@@ -56,19 +56,16 @@ static class Harness
         }
     }
 
-    public static Link Peer()
+    // Connects the other player, accepts the typed IDs and waits until the scene is in the Photon room.
+    public static Link Join(RoleScene scene)
     {
         var before = Link.Shared.Connections;
         var peer = new Link(Port);
         Until(() => peer.Connected && Link.Shared.Connections > before);
-        return peer;
-    }
-
-    public static void Join(RoleScene scene)
-    {
         scene.Act("ids app agora");
         scene.Act("accept");
         Until(() => PhotonNetwork.InRoom);
+        return peer;
     }
 
     public static object[] Receive(Link peer, string channel, string kind)

@@ -14,8 +14,8 @@ public class JobTests
     {
         var scene = Start(desktop: false);
         Assert.Equal((true, false), (scene.SettingsPanel.activeSelf, scene.StartPanel.activeSelf));
-        Join(scene);
-        Assert.False(scene.SettingsPanel.activeSelf);
+        using (Join(scene))
+            Assert.False(scene.SettingsPanel.activeSelf);
         scene = Start(desktop: false, data: Application.persistentDataPath);
         Assert.Equal((false, true, "app", "agora"), (scene.SettingsPanel.activeSelf, scene.StartPanel.activeSelf, scene.PhotonAppIdField.text, scene.AgoraIdField.text));
     }
@@ -24,8 +24,7 @@ public class JobTests
     public void DesktopClickBecomesANormalizedCueAndModeTwoSendsTheMouseEverySecond()
     {
         var scene = Start(desktop: true);
-        using var phone = Peer();
-        Join(scene);
+        using var phone = Join(scene);
         scene.Act("click 320 540");
         Assert.NotNull(GameObject.Find("Highlight(Clone)"));
         Assert.Equal(new object[] { "pun", "rpc", 1, "RpcShowCue", 0.25f, 0.75f, 0 }, Receive(phone, "pun", "rpc"));
@@ -42,8 +41,7 @@ public class JobTests
     public void PhoneShowsEachCueAtItsViewPointOrientedLikeTheBlackCameraAndMovesOneCursor()
     {
         var scene = Start(desktop: false);
-        using var desktop = Peer();
-        Join(scene);
+        using var desktop = Join(scene);
         desktop.Send("pun", "rpc", 1, "RpcShowCue", 0.5f, 0.5f, 0);
         desktop.Send("pun", "rpc", 1, "RpcShowCue", 0.1f, 0.9f, 99);
         desktop.Send("pun", "rpc", 1, "RpcShowCue", 0.5f, 0.5f, 99);
@@ -61,8 +59,7 @@ public class JobTests
         var meshes = Folder();
         File.WriteAllText(Path.Combine(meshes, "quad.obj"), "v 0 0 0\nv 1 0 0\nv 0 1 0\nv 1 1 0\nf 1 2 3\nf 2/2 4/4 3/3\n");
         var scene = Start(desktop: false, meshes: meshes);
-        using var desktop = Peer();
-        Join(scene);
+        using var desktop = Join(scene);
         desktop.Send("pun", "rpc", 2, "RpcRequestMeshes");
         var sent = Receive(desktop, "pun", "event");
         var mesh = Assert.Single(SimpleMeshSerializer.Deserialize((byte[])sent[3]));
@@ -74,8 +71,7 @@ public class JobTests
     public void DesktopAsksForMeshesAndSavesEachEventTenAsAnObjFile()
     {
         var scene = Start(desktop: true);
-        using var phone = Peer();
-        Join(scene);
+        using var phone = Join(scene);
         scene.Act("meshes");
         Assert.Equal(new object[] { "pun", "rpc", 2, "RpcRequestMeshes" }, Receive(phone, "pun", "rpc"));
         var data = SimpleMeshSerializer.Serialize(new[] { new Mesh { vertices = Triangle, triangles = new[] { 0, 1, 2 } } });
@@ -94,8 +90,7 @@ public class JobTests
         var image = Path.Combine(Folder(), "camera.ppm");
         File.WriteAllBytes(image, "P6\n2 2\n255\n"u8.ToArray().Concat(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12 }).ToArray());
         var scene = Start(desktop: false, camera: image);
-        using var desktop = Peer();
-        Join(scene);
+        using var desktop = Join(scene);
         var frame = Receive(desktop, "agora", "frame");
         Assert.Equal(new object[] { "RemoteHelp", 2, 2, new byte[] { 4, 5, 6, 255, 1, 2, 3, 255, 10, 11, 12, 255, 7, 8, 9, 255 } }, frame[2..].Where((item, i) => i != 1));
     }
