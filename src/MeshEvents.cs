@@ -89,16 +89,8 @@ public class MeshEvents : MonoBehaviourPun
         PhotonNetwork.RaiseEvent(10, data, options, SendOptions.SendReliable);
     }
 
-    /// <summary>
-    /// Set while sending so meshesChanged cannot modify allMeshes during the loop in
-    /// GetAndSendMeshes, and changes that arrive in that time are dropped.
-    /// </summary>
-    private bool blockList = false;
     private void OnMeshesChanged(ARMeshesChangedEventArgs args)
     {
-        if (blockList)
-            return;
-
         foreach (var mesh in args.added)
         {
             allMeshes.Add(mesh.mesh);
@@ -119,10 +111,10 @@ public class MeshEvents : MonoBehaviourPun
 
     private IEnumerator GetAndSendMeshes()
     {
-        blockList = true;
         Debug.Log("Total meshes: " + allMeshes.Count);
 
-        foreach (var mesh in allMeshes)
+        // A copy, so meshes found while sending are kept.
+        foreach (var mesh in allMeshes.ToArray())
         {
             if (mesh == null)
             {
@@ -144,7 +136,6 @@ public class MeshEvents : MonoBehaviourPun
             yield return new WaitForSeconds(2f);
         }
 
-        blockList = false;
         yield return new WaitForSeconds(2f);
         Debug.Log("Done, sent all meshes!");
     }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Text;
 using UnityEngine;
@@ -17,21 +18,21 @@ public class MeshExporter
         // Add vertices
         foreach (Vector3 vertex in mesh.vertices)
         {
-            sb.Append(string.Format("v {0} {1} {2}\n", vertex.x, vertex.y, vertex.z));
+            sb.Append(string.Format(CultureInfo.InvariantCulture, "v {0} {1} {2}\n", vertex.x, vertex.y, vertex.z));
         }
         sb.Append("\n");
 
         // Add normals
         foreach (Vector3 normal in mesh.normals)
         {
-            sb.Append(string.Format("vn {0} {1} {2}\n", normal.x, normal.y, normal.z));
+            sb.Append(string.Format(CultureInfo.InvariantCulture, "vn {0} {1} {2}\n", normal.x, normal.y, normal.z));
         }
         sb.Append("\n");
 
         // Add UVs
         foreach (Vector2 uv in mesh.uv)
         {
-            sb.Append(string.Format("vt {0} {1}\n", uv.x, uv.y));
+            sb.Append(string.Format(CultureInfo.InvariantCulture, "vt {0} {1}\n", uv.x, uv.y));
         }
         // Faces reuse one index for position, UV and normal, so the normals and uv arrays are
         // expected to line up with the vertices.

@@ -147,7 +147,6 @@ public class PhotonAgoraIdManagement : MonoBehaviourPunCallbacks
 
     public override void OnConnectedToMaster()
     {
-        // PUN sends RPCs and events only inside a room.
         PhotonNetwork.JoinRandomOrCreateRoom();
     }
 }

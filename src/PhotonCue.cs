@@ -24,7 +24,6 @@ namespace Demo
         [PunRPC]
         public void RpcShowCue(float x, float y, int mode)
         {
-            Debug.Log("Cue at (" + x + ", " + y + "), mode " + mode);
             var position = ArCamera.ViewportToWorldPoint(new Vector3(x, y, Distance));
             if (mode == 99 && cursor != null)
             {

@@ -1,5 +1,5 @@
-// Stand-in for AR Foundation, a plain device: the camera image is the PPM (P6) at AR_CAMERA_IMAGE; the OBJ
-// files in AR_MESHES are reported as added meshes on the mesh manager's first frame.
+// Stand-in for AR Foundation, a plain device: the camera image is the PPM (P6) at AR_CAMERA_IMAGE; each OBJ
+// file in AR_MESHES is reported as an added mesh when the mesh manager finds it.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -97,16 +97,14 @@ namespace UnityEngine.XR.ARFoundation
     public class ARMeshManager : MonoBehaviour
     {
         public event Action<ARMeshesChangedEventArgs> meshesChanged;
-        private bool scanned;
+        private readonly HashSet<string> found = new HashSet<string>();
 
         void Update()
         {
             var folder = Environment.GetEnvironmentVariable("AR_MESHES");
-            if (scanned || !Directory.Exists(folder))
-                return;
-            scanned = true;
-            var added = Directory.GetFiles(folder, "*.obj").OrderBy(f => f).Select(Load).ToList();
-            meshesChanged?.Invoke(new ARMeshesChangedEventArgs { added = added, updated = new List<MeshFilter>() });
+            var added = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.obj").Where(found.Add).OrderBy(f => f).Select(Load).ToList() : null;
+            if (added?.Count > 0)
+                meshesChanged?.Invoke(new ARMeshesChangedEventArgs { added = added, updated = new List<MeshFilter>() });
         }
 
         private MeshFilter Load(string file)

@@ -197,7 +197,7 @@ public static class PlayerLoop
     public static void Quit()
     {
         Components.ForEach(c => Call(c, "OnApplicationQuit"));
-        Components.ForEach(c => Call(c, "OnDisable"));
+        Clear();
     }
 
     internal static void Enable(Component c)

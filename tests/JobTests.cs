@@ -7,7 +7,7 @@ using static Harness;
 
 public class JobTests
 {
-    static readonly Vector3[] Triangle = { Vector3.zero, new Vector3(1, 0, 0), Vector3.up };
+    static readonly Vector3[] Triangle = { Vector3.zero, new Vector3(1, 0, 0), new Vector3(0, 0.5f, 0) };
 
     [Fact]
     public void SettingsShowWithoutStoredIdsThenAcceptJoinsTheRoomAndTheIdsAreKept()
@@ -57,7 +57,8 @@ public class JobTests
     public void PhoneSendsEachCollectedMeshAsEventTenWhenAsked()
     {
         var meshes = Folder();
-        File.WriteAllText(Path.Combine(meshes, "quad.obj"), "v 0 0 0\nv 1 0 0\nv 0 1 0\nv 1 1 0\nf 1 2 3\nf 2/2 4/4 3/3\n");
+        var quad = Path.Combine(meshes, "quad.obj");
+        File.WriteAllText(quad, "v 0 0 0\nv 1 0 0\nv 0 1 0\nv 1 1 0\nf 1 2 3\nf 2/2 4/4 3/3\n");
         var scene = Start(desktop: false, meshes: meshes);
         using var desktop = Join(scene);
         desktop.Send("pun", "rpc", 2, "RpcRequestMeshes");
@@ -65,11 +66,22 @@ public class JobTests
         var mesh = Assert.Single(SimpleMeshSerializer.Deserialize((byte[])sent[3]));
         Assert.Equal((10, 4, 1f), (sent[2], mesh.vertexCount, mesh.vertices[3].y));
         Assert.Equal(new[] { 0, 1, 2, 1, 3, 2 }, mesh.triangles);
+        Frames(80);
+        var meshEvents = UnityEngine.Object.FindObjectsOfType<MeshEvents>().Single();
+        meshEvents.RpcRequestMeshes();
+        File.Copy(quad, meshes + "/b.obj");
+        Frames(20);
+        meshEvents.RpcRequestMeshes();
+        Frames(30);
+        File.Copy(quad, meshes + "/c.obj");
+        for (int i = 0; i < 3; i++)
+            Receive(desktop, "pun", "event");
     }
 
     [Fact]
     public void DesktopAsksForMeshesAndSavesEachEventTenAsAnObjFile()
     {
+        System.Globalization.CultureInfo.CurrentCulture = new("de-DE");
         var scene = Start(desktop: true);
         using var phone = Join(scene);
         scene.Act("meshes");
@@ -79,7 +91,7 @@ public class JobTests
         phone.Send("pun", "event", 10, data);
         Until(() => Directory.GetFiles(Application.persistentDataPath, "Mesh_*.obj").Any());
         Frames(2);
-        Assert.Equal("g \nv 0 0 0\nv 1 0 0\nv 0 1 0\n\nvn 0 0 1\nvn 0 0 1\nvn 0 0 1\n\n\nf 1/1/1 2/2/2 3/3/3\n",
+        Assert.Equal("g \nv 0 0 0\nv 1 0 0\nv 0 0.5 0\n\nvn 0 0 1\nvn 0 0 1\nvn 0 0 1\n\n\nf 1/1/1 2/2/2 3/3/3\n",
             File.ReadAllText(Directory.GetFiles(Application.persistentDataPath, "Mesh_*.obj").Single()));
         Assert.NotNull(GameObject.Find("Mesh (iPhone)"));
     }
