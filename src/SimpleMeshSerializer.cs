@@ -21,11 +21,9 @@ public static class SimpleMeshSerializer
         using (var ms = new MemoryStream())
         using (var writer = new BinaryWriter(ms))
         {
-            var meshCount = 0;
             foreach (var mesh in meshes)
             {
                 WriteMesh(writer, mesh);
-                meshCount++;
             }
 
             // Rewinds the stream so every written byte is copied into the returned array.
@@ -66,18 +64,18 @@ public static class SimpleMeshSerializer
 
     public static IEnumerable<Mesh> Deserialize(byte[] data)
     {
-        var reader = new List<Mesh>();
+        var meshes = new List<Mesh>();
 
         using (var ms = new MemoryStream(data))
-        using (var binary = new BinaryReader(ms))
+        using (var reader = new BinaryReader(ms))
         {
-            while (binary.BaseStream.Length - binary.BaseStream.Position >= HeaderSize)
+            while (reader.BaseStream.Length - reader.BaseStream.Position >= HeaderSize)
             {
-                reader.Add(ReadMesh(binary));
+                meshes.Add(ReadMesh(reader));
             }
         }
 
-        return reader;
+        return meshes;
     }
 
     private static void WriteMesh(BinaryWriter writer, Mesh mesh, Transform transform = null, Transform secondarySpace = null)
