@@ -63,17 +63,17 @@ public class MeshEvents : MonoBehaviourPun
     {
         yield return new WaitForEndOfFrame();
         var obj = new GameObject("Mesh (iPhone)");
-        var renderer = obj.AddComponent<MeshRenderer>();
+        obj.AddComponent<MeshRenderer>();
 
         var filter = obj.AddComponent<MeshFilter>();
         // Each message holds one mesh as written by GetAndSendMeshes, so any extra meshes are
-        // ignored and an empty list would throw at l[0].
-        var l = (List<Mesh>)SimpleMeshSerializer.Deserialize(meshData);
+        // ignored and an empty list would throw at meshes[0].
+        var meshes = (List<Mesh>)SimpleMeshSerializer.Deserialize(meshData);
 
-        if (l.Count > 1) Debug.LogWarning("unexpected mesh count");
+        if (meshes.Count > 1) Debug.LogWarning("unexpected mesh count");
 
-        filter.mesh = l[0];
-        StartCoroutine(SaveMesh(l[0]));
+        filter.mesh = meshes[0];
+        StartCoroutine(SaveMesh(meshes[0]));
     }
 
     IEnumerator SaveMesh(Mesh mesh)
@@ -126,11 +126,7 @@ public class MeshEvents : MonoBehaviourPun
             listMesh.Add(mesh);
 
             var data = SimpleMeshSerializer.Serialize(listMesh);
-
-            // Each send gets its own array.
-            var newdata = new byte[data.Length];
-            Array.Copy(data, newdata, data.Length);
-            SendMeshData(newdata);
+            SendMeshData(data);
             // A two-second gap between meshes spreads out the reliable sends, so N meshes take
             // about 2N seconds.
             yield return new WaitForSeconds(2f);
