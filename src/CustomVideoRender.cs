@@ -282,18 +282,18 @@ public class CustomVideoRender : MonoBehaviour
         frameMaterial = new Material(camManager.cameraMaterial);
     }
 
-    private void Delay(Action a, float f)
+    private void Delay(Action action, float seconds)
     {
-        StartCoroutine(IDelay(a, f));
+        StartCoroutine(IDelay(action, seconds));
     }
 
     /// <summary>
-    /// Invokes a after f seconds, and a null action is ignored.
+    /// Invokes action after the given seconds, and a null action is ignored.
     /// </summary>
-    IEnumerator IDelay(Action a, float f)
+    IEnumerator IDelay(Action action, float seconds)
     {
-        yield return new WaitForSeconds(f);
-        a?.Invoke();
+        yield return new WaitForSeconds(seconds);
+        action?.Invoke();
     }
 
     private void OnDisable()
