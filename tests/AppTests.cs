@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 using static Harness;
 
-public class JobTests
+public class AppTests
 {
     static readonly Vector3[] Triangle = { Vector3.zero, new Vector3(1, 0, 0), new Vector3(0, 0.5f, 0) };
 
