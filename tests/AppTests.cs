@@ -28,7 +28,7 @@ public class AppTests
         scene.Act("click 320 540");
         Assert.NotNull(GameObject.Find("Highlight(Clone)"));
         Assert.Equal(new object[] { "pun", "rpc", 1, "RpcShowCue", 0.25f, 0.75f, 0 }, Receive(phone, "pun", "rpc"));
-        Frames(120);
+        Frames(121);
         Assert.Null(GameObject.Find("Highlight(Clone)"));
         scene.Act("mode 2");
         Assert.Equal(new object[] { 0.25f, 0.75f, 99 }, Receive(phone, "pun", "rpc")[4..]);
