@@ -102,8 +102,10 @@ namespace UnityEngine.XR.ARFoundation
         void Update()
         {
             var folder = Environment.GetEnvironmentVariable("AR_MESHES");
-            var added = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.obj").Where(found.Add).OrderBy(f => f).Select(Load).ToList() : null;
-            if (added?.Count > 0)
+            if (!Directory.Exists(folder))
+                return;
+            var added = Directory.GetFiles(folder, "*.obj").Where(found.Add).OrderBy(f => f).Select(Load).ToList();
+            if (added.Count > 0)
                 meshesChanged?.Invoke(new ARMeshesChangedEventArgs { added = added, updated = new List<MeshFilter>() });
         }
 
