@@ -66,6 +66,7 @@ public class AppTests
         var mesh = Assert.Single(SimpleMeshSerializer.Deserialize((byte[])sent[3]));
         Assert.Equal((10, 4, 1f), (sent[2], mesh.vertexCount, mesh.vertices[3].y));
         Assert.Equal(new[] { 0, 1, 2, 1, 3, 2 }, mesh.triangles);
+        // A second request while the first sends, and meshes found meanwhile: each must go out.
         Frames(80);
         var meshEvents = UnityEngine.Object.FindObjectsOfType<MeshEvents>().Single();
         meshEvents.RpcRequestMeshes();
